@@ -6,7 +6,7 @@ namespace RecoverAT3DB
     /// Minimal application class; the window to show at startup is named by StartupUri in the
     /// markup.
     /// </summary>
-    public class App : Application
+    public partial class App : Application
     {
     }
 }
