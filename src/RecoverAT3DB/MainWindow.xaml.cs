@@ -431,9 +431,7 @@ namespace RecoverAT3DB
         {
             lock (LoggerLock)
             {
-                // The hh format is a 12-hour clock with no AM/PM marker, so morning and afternoon
-                // times look the same.
-                LogStack.Add(DateTime.Now.ToString("yyyy.MM.dd hh:mm:ss.fff") + ": " + Message);
+                LogStack.Add(DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + ": " + Message);
             }
         }
 
