@@ -205,6 +205,11 @@ namespace RecoverAT3DB
                                         if (munkalapXml.SelectSingleNode(@"MUNKALAP/@AZONOSITO").Value == i.ToString())
                                         {
                                             munkalapXml.DocumentElement.Attributes["AZONOSITO"].Value = (i + maxAzonosito).ToString();
+                                            // Braces in attribute values and text are doubled, so the query keeps
+                                            // them as characters instead of evaluating them as expressions.
+                                            foreach (XmlNode node in munkalapXml.SelectNodes(@"//@*|//text()"))
+                                                if (node.NodeType != XmlNodeType.CDATA)
+                                                    node.Value = node.Value.Replace("{", "{{").Replace("}", "}}");
                                             bdb.Query("insert node {0} into ROOT", munkalapXml.DocumentElement.OuterXml);
                                             if (maxAzonosito == 0)
                                                 Log("Worksheet #{0} recovered.", munkalapXml.SelectSingleNode(@"MUNKALAP/@AZONOSITO").Value);
