@@ -232,10 +232,16 @@ namespace RecoverAT3DB
                                         InsertBlank(bdb, i + maxAzonosito);
                                     }
                                 }
-                                catch
+                                catch (XmlException)
                                 {
                                     Log("File ({0}) is not an XML.", e.FileName);
                                     InsertBlank(bdb, i + maxAzonosito);
+                                }
+                                catch (System.Exception ex)
+                                {
+                                    // A database error leaves the slot empty, so the final count
+                                    // check fails the recovery.
+                                    Log("File ({0}) could not be written to AT3DB. {1}", e.FileName, ex.Message);
                                 }
                             }
                             else
