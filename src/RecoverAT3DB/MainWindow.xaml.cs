@@ -175,7 +175,7 @@ namespace RecoverAT3DB
                 {
                     String intendedNameInZip = i.ToString() + ".zip";
                     String path = zipFolder + @"\" + intendedNameInZip;
-                    ZipFile z = ZipFile.Read(path);
+                    using ZipFile z = ZipFile.Read(path);
                     // An archive is accepted only if it holds exactly one entry named like the
                     // archive with .xml, e.g. 7.zip holding 7.xml.
                     if (z.Entries.Count == 1)
@@ -187,7 +187,7 @@ namespace RecoverAT3DB
                             e.Password = "ZIP_PASSWORD_PLACEHOLDER";
                             e.Extract(output);
                             output.Position = 0;
-                            // Disposed only on the accepted path; the entry has already been
+                            // Disposed early on the accepted path; the entry has already been
                             // copied into memory, so the archive is no longer needed.
                             z.Dispose();
                             if (output.Length > 0)
