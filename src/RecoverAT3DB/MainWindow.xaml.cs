@@ -355,8 +355,7 @@ namespace RecoverAT3DB
         private void actionButton_Click(object sender, RoutedEventArgs e)
         {
             String which = (String)((System.Windows.Controls.Button)sender).Content;
-            ThreadStart ts = (ThreadStart)ActionButtons[which];
-            WorkerThread = new Thread(ts);
+            WorkerThread = new Thread(ActionButtons[which]);
             // STA is needed because the worker shows a Windows Forms folder dialog.
             WorkerThread.SetApartmentState(ApartmentState.STA);
             WorkerThread.Start();
