@@ -173,15 +173,15 @@ namespace RecoverAT3DB
             {
                 try
                 {
-                    String intendedNameInZip = i.ToString() + ".zip";
-                    String path = zipFolder + @"\" + intendedNameInZip;
+                    String zipFileName = i.ToString() + ".zip";
+                    String path = zipFolder + @"\" + zipFileName;
                     using ZipFile z = ZipFile.Read(path);
                     // An archive is accepted only if it holds exactly one entry named like the
                     // archive with .xml, e.g. 7.zip holding 7.xml.
                     if (z.Entries.Count == 1)
                     {
                         ZipEntry e = z.Entries.ElementAt(0);
-                        if (intendedNameInZip.Replace("zip", "xml") == e.FileName)
+                        if (zipFileName.Replace("zip", "xml") == e.FileName)
                         {
                             MemoryStream output = new MemoryStream();
                             e.Password = "ZIP_PASSWORD_PLACEHOLDER";
@@ -219,7 +219,7 @@ namespace RecoverAT3DB
                                         }
                                         else
                                         {
-                                            Log("The backup file name ({0}) and the ID of the worksheet in it ({1}) are not matching.", intendedNameInZip, munkalapXml.SelectSingleNode(@"MUNKALAP/@AZONOSITO").Value);
+                                            Log("The backup file name ({0}) and the ID of the worksheet in it ({1}) are not matching.", zipFileName, munkalapXml.SelectSingleNode(@"MUNKALAP/@AZONOSITO").Value);
                                             // Every rejected backup still takes its slot as a
                                             // blank, keeping the worksheet count equal to the
                                             // highest ID for the final check.
@@ -252,13 +252,13 @@ namespace RecoverAT3DB
                         }
                         else
                         {
-                            Log("The backup file name ({0}) and the containing file name ({1}) are not matching.", intendedNameInZip, e.FileName);
+                            Log("The backup file name ({0}) and the containing file name ({1}) are not matching.", zipFileName, e.FileName);
                             InsertBlank(bdb, i + maxAzonosito);
                         }
                     }
                     else
                     {
-                        Log("Zip file ({0}) contains less or more than one file. Dropped.", intendedNameInZip);
+                        Log("Zip file ({0}) contains less or more than one file. Dropped.", zipFileName);
                         InsertBlank(bdb, i + maxAzonosito);
                     }
                     // The stop request is checked only after a whole worksheet is handled, so one
